@@ -7,6 +7,7 @@ public partial class App : System.Windows.Application
 {
     public static string? InitialDir { get; private set; }
     public static string? InitialLang { get; private set; }
+    public static string ApiBaseUrl { get; private set; } = "https://api.pritevik.com/";
 
     protected override void OnStartup(System.Windows.StartupEventArgs e)
     {
@@ -36,7 +37,10 @@ public partial class App : System.Windows.Application
                 InitialDir = e.Args[++i].Trim('"');
             else if (e.Args[i] == "--lang" && i + 1 < e.Args.Length)
                 InitialLang = e.Args[++i];
+            else if (e.Args[i] == "--api" && i + 1 < e.Args.Length)
+                ApiBaseUrl = e.Args[++i];
         }
+        if (InitialLang != null) Strings.Current = InitialLang;
 
         if (e.Args.Contains("--uninstall"))
         {

@@ -31,7 +31,7 @@ public partial class UninstallWindow : Window
             ? Strings.F("uninstall.bodyNoManifest", _dir)
             : Strings.F("uninstall.body", m.Version, _dir);
     }
-    private void OnLoaded(object sender, RoutedEventArgs e) { }
+    private void OnLoaded(object sender, RoutedEventArgs e) => WindowCorners.Round(this);
     private void OnChromeMinimizeClick(object sender, RoutedEventArgs e) => SystemCommands.MinimizeWindow(this);
     private void OnChromeCloseClick(object sender, RoutedEventArgs e) => Close();
     private void OnCancelClick(object sender, RoutedEventArgs e) => Close();
@@ -143,7 +143,7 @@ public partial class UninstallWindow : Window
         if (psi is null) return;
         try { Process.Start(psi); } catch { }
     }
-    private static bool IsUnderDir(string path, string dir)
+    internal static bool IsUnderDir(string path, string dir)
     {
         try
         {
