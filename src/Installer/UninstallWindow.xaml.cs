@@ -149,7 +149,7 @@ public partial class UninstallWindow : Window
         {
             var d = Path.GetFullPath(dir).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar)
                       + Path.DirectorySeparatorChar;
-            return Path.GetFullPath(path).StartsWith(d, StringComparison.OrdinalIgnoreCase);
+            return (Path.GetFullPath(path) + Path.DirectorySeparatorChar).StartsWith(d, StringComparison.OrdinalIgnoreCase);
         }
         catch { return false; }
     }
