@@ -234,7 +234,6 @@ public partial class MainWindow : Window
         ShowRequirement(DotNetText, DotNetLinkText, "reqDotNet", await Task.Run(SystemChecks.CheckDotNet));
         ShowRequirement(VcText, VcLinkText, "reqVc", await Task.Run(SystemChecks.CheckVcRedist));
 
-        Say(PrepDiskText, () => Strings.T("prepDisk"));
         var disk = FolderCheck();
         Say(PrepDiskText, () => Strings.T("prepDisk") + "\n" + FolderCheck().Text, disk.Ok ? null : "StatusError");
         Say(PrepDoneText, () => Strings.T("prepDone"));
