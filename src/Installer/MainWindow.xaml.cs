@@ -304,18 +304,7 @@ public partial class MainWindow : Window
             return;
         }
         Say(LoginStatusText, () => Strings.T("login.busy"));
-        LoginPanel.IsEnabled = false;
-        try
-        {
-            var (ok, error) = await _auth.LoginAsync(EmailBox.Text, PasswordInput.Password);
-            if (ok) await CheckAccountAsync();
-            else Say(LoginStatusText, () => error ?? Strings.T("login.failed"), "StatusError");
-        }
-        finally
-        {
-            LoginPanel.IsEnabled = true;
-            UpdateNav();
-        }
+        await SignInAsync(() => _auth.LoginAsync(EmailBox.Text, PasswordInput.Password), "login.failed");
     }
 
     private async void OnReauthClick(object sender, RoutedEventArgs e)
@@ -325,12 +314,18 @@ public partial class MainWindow : Window
             Say(LoginStatusText, () => Strings.T("login.empty"), "StatusError");
             return;
         }
+        await SignInAsync(() => _auth.ReauthenticateAsync(PasswordInput.Password), "login.reauthFailed");
+    }
+
+    /// <summary>Runs a sign-in call with the form disabled: the account check on success, else its error or <paramref name="failedKey"/>.</summary>
+    private async Task SignInAsync(Func<Task<(bool Ok, string? Error)>> signIn, string failedKey)
+    {
         LoginPanel.IsEnabled = false;
         try
         {
-            var (ok, error) = await _auth.ReauthenticateAsync(PasswordInput.Password);
+            var (ok, error) = await signIn();
             if (ok) await CheckAccountAsync();
-            else Say(LoginStatusText, () => error ?? Strings.T("login.reauthFailed"), "StatusError");
+            else Say(LoginStatusText, () => error ?? Strings.T(failedKey), "StatusError");
         }
         finally
         {
