@@ -487,7 +487,8 @@ public partial class MainWindow : Window
         if (release is null) return Strings.T("errNoRelease");
 
         Step("stDownload", 10, ct);
-        var total = Math.Max(1, release.Files.Sum(f => f.SizeBytes));
+        var size = release.Files.Sum(f => f.SizeBytes);
+        var total = Math.Max(1, size);
         long done = 0;
         var fetched = new List<(ReleaseApi.ReleaseFile File, string Rel, string Path)>();
         foreach (var file in release.Files)
@@ -549,7 +550,7 @@ public partial class MainWindow : Window
         RegistryService.Register(new RegistryService.Registration(
             "Solvar", release.Version, "PriteVik", folder, solvarExe,
             $"\"{uninstallExe}\" --uninstall --lang {language}",
-            (int)(release.Files.Sum(f => f.SizeBytes) / 1024)));
+            (int)(size / 1024)));
 
         Step("stDone", 100, ct);
         _version = release.Version;
