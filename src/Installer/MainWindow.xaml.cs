@@ -378,7 +378,7 @@ public partial class MainWindow : Window
             Process.Start(new ProcessStartInfo
             {
                 FileName = Environment.ProcessPath ?? "",
-                Arguments = $"--dir \"{_folder}\" --lang {Strings.Current} --api {App.ApiBaseUrl}",
+                ArgumentList = { "--dir", _folder, "--lang", Strings.Current, "--api", App.ApiBaseUrl },
                 Verb = "runas",
                 UseShellExecute = true,
             });
