@@ -85,7 +85,7 @@ public sealed class InstallerAuthClient : IDisposable
             if (!response.IsSuccessStatusCode)
             {
                 var err = await ReadErrorAsync(response, ct);
-                return (false, err?.Message ?? "Invalid credentials.");
+                return (false, err?.Message ?? Strings.T("login.failed"));
             }
 
             var body = await ReadAuthAsync(response, ct);
