@@ -293,7 +293,7 @@ public static class ReleaseSigning
     public static string? VerifyRelease(
         string manifestJson,
         string version,
-        string? targetBuildId,
+        string? releaseId,
         IEnumerable<ManifestFile> fetchedFiles,
         ECDsa anchor,
         string? expectedBuildId = null)
@@ -304,8 +304,8 @@ public static class ReleaseSigning
             if (!TryParseManifest(manifestJson, out var m) || m is null) return "malformed";
             if (!m.Version.Equals((version ?? "").Trim(), StringComparison.OrdinalIgnoreCase))
                 return "version-mismatch";
-            if (!string.IsNullOrWhiteSpace(targetBuildId) &&
-                !m.ReleaseId.Equals(targetBuildId.Trim(), StringComparison.OrdinalIgnoreCase))
+            if (!string.IsNullOrWhiteSpace(releaseId) &&
+                !m.ReleaseId.Equals(releaseId.Trim(), StringComparison.OrdinalIgnoreCase))
                 return "identity-mismatch";
             if (!string.IsNullOrWhiteSpace(expectedBuildId) &&
                 !m.BuildId.Equals(expectedBuildId.Trim(), StringComparison.Ordinal))
