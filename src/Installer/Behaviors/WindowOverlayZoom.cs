@@ -4,7 +4,6 @@ using System.Windows.Documents;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
-using WindowsDependencyObject = System.Windows.DependencyObject;
 
 namespace PriteVik.Installer.Behaviors;
 
@@ -26,19 +25,19 @@ public static class WindowOverlayZoom
             typeof(WindowOverlayZoom),
             new PropertyMetadata(1.025));
 
-    public static bool GetIsEnabled(WindowsDependencyObject element)
+    public static bool GetIsEnabled(DependencyObject element)
         => (bool)element.GetValue(IsEnabledProperty);
 
-    public static void SetIsEnabled(WindowsDependencyObject element, bool value)
+    public static void SetIsEnabled(DependencyObject element, bool value)
         => element.SetValue(IsEnabledProperty, value);
 
-    public static double GetScale(WindowsDependencyObject element)
+    public static double GetScale(DependencyObject element)
         => (double)element.GetValue(ScaleProperty);
 
-    public static void SetScale(WindowsDependencyObject element, double value)
+    public static void SetScale(DependencyObject element, double value)
         => element.SetValue(ScaleProperty, value);
 
-    private static void OnIsEnabledChanged(WindowsDependencyObject d, DependencyPropertyChangedEventArgs e)
+    private static void OnIsEnabledChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
     {
         if (d is not FrameworkElement element)
         {
