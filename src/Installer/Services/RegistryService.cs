@@ -47,9 +47,8 @@ public static class RegistryService
             if (string.IsNullOrWhiteSpace(displayName))
                 return null;
 
-            var display = displayName!;
             return new Registration(
-                display,
+                displayName,
                 key.GetValue("DisplayVersion") as string ?? "",
                 key.GetValue("Publisher") as string ?? "",
                 key.GetValue("InstallLocation") as string ?? "",
