@@ -85,10 +85,10 @@ public static class DefenderService
         if (normalized.Length <= 3 && normalized[1] == ':') return true;
         if (normalized.Equals(@"C:\Users", StringComparison.OrdinalIgnoreCase)) return true;
 
-        foreach (var off in KnownBroadPaths())
+        foreach (var broadPath in KnownBroadPaths())
         {
-            if (off.Length == 0) continue;
-            if (normalized.Equals(NormalizePath(off), StringComparison.OrdinalIgnoreCase)) return true;
+            if (broadPath.Length == 0) continue;
+            if (normalized.Equals(NormalizePath(broadPath), StringComparison.OrdinalIgnoreCase)) return true;
         }
         return false;
     }
